@@ -172,7 +172,7 @@ namespace Meters
                             ConnectionName = Port.PortName;
 
                             MessageHandler = new HardwareMessageHandler(Name);
-                            MessageHandler.FatalError += FatalError;
+                            MessageHandler.FatalError += (sender, e) => FatalError?.Invoke(sender, e);
                             GetPreviousSettings();
                             return;
                         }

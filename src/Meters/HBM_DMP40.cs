@@ -70,7 +70,7 @@ namespace Meters
                 }
             }
             MessageHandler = new HardwareMessageHandler(Name);
-            MessageHandler.FatalError += FatalError;
+            MessageHandler.FatalError += (sender, e) => FatalError?.Invoke(sender, e);
             foreach (var port in allPorts)
             {
                 port.DataBits = DataBits;

@@ -24,6 +24,7 @@ namespace Meters
         {
             this.meter = meter;
             Channel = channel;
+            meter.FatalError += (sender, e) => FatalError?.Invoke(sender, e);
         }
 
         public bool IsConnectionOpen()

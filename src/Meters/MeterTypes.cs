@@ -5,7 +5,7 @@ namespace Meters
 {
     public static class MeterTypes
     {
-        public static List<(Type, string, bool, bool)> TypeList = new List<(Type, string, bool, bool)>()
+        public static List<(Type Type, string Name, bool CalCapable, bool)> TypeList = new List<(Type, string, bool, bool)>()
         {
             (typeof(HBM_DMP40), HBM_DMP40._Name, true, true),
             (typeof(M4215), M4215._Name, true, true),

@@ -107,7 +107,7 @@ namespace Meters
                             Port.DiscardInBuffer();
                             ConnectionName = Port.PortName;
                             MessageHandler = new HardwareMessageHandler(Name);
-                            MessageHandler.FatalError += FatalError;
+                            MessageHandler.FatalError += (sender, e) => FatalError?.Invoke(sender, e);
                             return;
                         }
                     }

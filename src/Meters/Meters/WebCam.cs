@@ -1,6 +1,5 @@
 using Emgu.CV;
 using Emgu.CV.CvEnum;
-using Emgu.CV.Structure;
 using GeneralEventArg;
 using System;
 using System.Collections.Generic;

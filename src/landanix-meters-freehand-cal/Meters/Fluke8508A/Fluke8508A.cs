@@ -8,7 +8,6 @@ using NLog;
 using VCOMHelpers;
 using HardwareMessageHandlers;
 using GeneralEventArg;
-using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Threading;
 
@@ -138,7 +137,7 @@ namespace Meters
                             Logger.Trace(Name + " DISCOVERED");
 
                             MessageHandler = new HardwareMessageHandler(Name);
-                            MessageHandler.FatalError += FatalError;
+                            MessageHandler.FatalError += (sender, e) => FatalError?.Invoke(sender, e);
 
                             if (setToReadMV == true)
                             {
@@ -211,6 +210,22 @@ namespace Meters
         public void SetLimitSwitch(int limitNo, int channel, double setPoint, double resetPoint, bool NO, bool greaterThan)
         {
             return;
+        }
+
+        /// <summary>
+        /// No sensor memory on this meter
+        /// </summary>
+        public List<string> GetSerialNumbers()
+        {
+            return new List<string>();
+        }
+
+        /// <summary>
+        /// No cal on this meter
+        /// </summary>
+        public bool WriteCal(string calType, string serialNum, int channel, DateTime date, double excite, string unit, double cap, double[] mvVData, double[] loadPonts)
+        {
+            throw new NotSupportedException("Cannot write cal on 8508A");
         }
 
         /// <summary>

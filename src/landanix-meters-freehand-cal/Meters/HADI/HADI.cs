@@ -7,7 +7,6 @@ using NLog;
 using VCOMHelpers;
 using HardwareMessageHandlers;
 using GeneralEventArg;
-using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Threading;
 
@@ -118,7 +117,7 @@ namespace Meters
                             ConnectionName = Port.PortName;
 
                             MessageHandler = new HardwareMessageHandler(Name);
-                            MessageHandler.FatalError += FatalError;
+                            MessageHandler.FatalError += (sender, e) => FatalError?.Invoke(sender, e);
                             return;
                         }
                     }
@@ -169,6 +168,22 @@ namespace Meters
         public void SetLimitSwitch(int limitNo, int channel, double setPoint, double resetPoint, bool NO, bool greaterThan)
         {
             return;
+        }
+
+        /// <summary>
+        /// No sensor memory on this meter
+        /// </summary>
+        public List<string> GetSerialNumbers()
+        {
+            return new List<string>();
+        }
+
+        /// <summary>
+        /// No cal on this meter
+        /// </summary>
+        public bool WriteCal(string calType, string serialNum, int channel, DateTime date, double excite, string unit, double cap, double[] mvVData, double[] loadPonts)
+        {
+            throw new NotSupportedException("Cannot write cal on HADI");
         }
 
         /// <summary>
