@@ -3,11 +3,11 @@
 //   dotnet run --project examples/ReadMeter -- <meter type> [port]
 using Meters;
 
-var type = MeterTypes.TypeList.FirstOrDefault(x => x.Name == args.FirstOrDefault()).Type;
-if (type?.GetConstructor(new[] { typeof(string) }) == null)
+var meterTypes = MeterTypes.TypeList.Where(x => x.Type.GetConstructor(new[] { typeof(string) }) != null).ToList();
+var type = meterTypes.FirstOrDefault(x => x.Name == args.FirstOrDefault()).Type;
+if (type == null)
 {
-    Console.WriteLine("Name a meter type that takes its connection alone: " +
-        string.Join(", ", MeterTypes.TypeList.Where(x => x.Type.GetConstructor(new[] { typeof(string) }) != null).Select(x => x.Name)));
+    Console.WriteLine("Name a meter type that takes its connection alone: " + string.Join(", ", meterTypes.Select(x => x.Name)));
     return 1;
 }
 using var meter = (IMeters)Activator.CreateInstance(type, args.ElementAtOrDefault(1))!;
