@@ -248,6 +248,10 @@ namespace Meters
         {
             RequestingNewValue = new();
             var meterReadTask = RequestingNewValue?.Task;
+
+            // a timeout unregistered the callback and stopped the timer: set them up again
+            RegisterMeterDataCallBack();
+            DataReadTimeoutTimer.Start();
             try
             {
                 await meterReadTask;
@@ -321,7 +325,15 @@ namespace Meters
             }
 
             // tell remote bsu to start transmitting data
-            ResumeDataTransmission(meterId);
+            try
+            {
+                ResumeDataTransmission(meterId);
+            }
+            catch (IOException)
+            {
+                CloseUsbPortInternal();
+                throw;
+            }
 
             // determine that data can be read
             bool DataReadIsGood = TestMeterDataRead();
@@ -335,7 +347,15 @@ namespace Meters
             }
 
             // register the callback in the DLL to receive meter data
-            RegisterMeterDataCallBack();
+            try
+            {
+                RegisterMeterDataCallBack();
+            }
+            catch (IOException)
+            {
+                CloseUsbPortInternal();
+                throw;
+            }
             
             // setup the timeout timer
             DataReadTimeoutTimer = new System.Timers.Timer(TimeoutDurationMs);

@@ -30,6 +30,7 @@ static int module_id = 0x1234AB;
 static float module_value;
 static unsigned char module_error;
 static int paired, data_tag, sending;
+static int answering = 1; /* 0: the module answers no command, as one out of reach */
 
 static int has_station(unsigned char base_station)
 {
@@ -103,7 +104,7 @@ unsigned char SOFTPAIR(unsigned char base_station, int id, int tag)
 unsigned char COMMANDRESUME(unsigned char base_station, int id)
 {
     pthread_mutex_lock(&lock);
-    int ok = has_station(base_station) && paired && id == module_id;
+    int ok = has_station(base_station) && paired && id == module_id && answering;
     if (ok)
         sending = 1;
     pthread_mutex_unlock(&lock);
@@ -166,6 +167,13 @@ void T24STUB_SETMODULESENDING(unsigned char on)
 {
     pthread_mutex_lock(&lock);
     sending = on && paired;
+    pthread_mutex_unlock(&lock);
+}
+
+void T24STUB_SETMODULEANSWERING(unsigned char on)
+{
+    pthread_mutex_lock(&lock);
+    answering = on;
     pthread_mutex_unlock(&lock);
 }
 

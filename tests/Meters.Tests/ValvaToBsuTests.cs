@@ -14,6 +14,7 @@ namespace Meters.Tests
         [DllImport(ValvaTo.DLLModule.DLL_FILE_NAME)] private static extern void T24STUB_SETMODULEVALUE(float value);
         [DllImport(ValvaTo.DLLModule.DLL_FILE_NAME)] private static extern void T24STUB_SETMODULEERROR(byte error);
         [DllImport(ValvaTo.DLLModule.DLL_FILE_NAME)] private static extern void T24STUB_SETMODULESENDING(byte on);
+        [DllImport(ValvaTo.DLLModule.DLL_FILE_NAME)] private static extern void T24STUB_SETMODULEANSWERING(byte on);
         [DllImport(ValvaTo.DLLModule.DLL_FILE_NAME)] private static extern int T24STUB_ISPORTOPEN();
 
         public ValvaToBsuTests()
@@ -21,6 +22,7 @@ namespace Meters.Tests
             T24STUB_SETMODULEID(ModuleId);
             T24STUB_SETMODULEVALUE(1.5f);
             T24STUB_SETMODULEERROR(0);
+            T24STUB_SETMODULEANSWERING(1);
         }
 
         [Fact]
@@ -50,13 +52,20 @@ namespace Meters.Tests
 
             T24STUB_SETMODULESENDING(0);
             await Assert.ThrowsAsync<TimeoutException>(() => meter.ReadNetValueAsync());
+            T24STUB_SETMODULESENDING(1);
+            Assert.Equal(new List<double> { 1.5 }, await meter.ReadNetValueAsync().WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
-        public void RefusesAMeterIdThatNoModuleHas()
+        public void RefusesAModuleItCannotPairOrResume()
         {
             var error = Assert.Throws<IOException>(() => new ValvaTo_BSU(ModuleId + 1, DataTag));
             Assert.Contains("PAIR", error.Message);
+            Assert.Equal(0, T24STUB_ISPORTOPEN());
+
+            T24STUB_SETMODULEANSWERING(0);
+            error = Assert.Throws<IOException>(() => new ValvaTo_BSU(ModuleId, DataTag));
+            Assert.Contains("RESUME", error.Message);
             Assert.Equal(0, T24STUB_ISPORTOPEN());
         }
     }
