@@ -103,13 +103,15 @@ namespace Meters
             if (cam != null && output != null && cam.IsOpened == true)
             {
                 cam.Stop();
+                cam.ImageGrabbed -= NewImage;
+                cam.Dispose();
                 output.Dispose();
             }
         }
 
         private void NewImage(object sender, EventArgs e)
         {
-            Mat image = new Mat();
+            using Mat image = new Mat();
             cam.Retrieve(image);
             output.Write(image);
         }
