@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
@@ -41,7 +42,7 @@ namespace Meters
                     }
                     try
                     {
-                        var calCMVString = "@001CV" + mvVData[0] + "#";
+                        var calCMVString = "@001CV" + mvVData[0].ToString(CultureInfo.InvariantCulture) + "#";
                         Logger.Trace("WRITING: " + calCMVString);
                         Port.WriteLine(calCMVString);
                         int counter = 0;
@@ -100,7 +101,11 @@ namespace Meters
                         for (int i = 1; i <= mvVData.Length; i++)
                         {
                             bool resp = WritePoint(loadPonts[i - 1], mvVData[i - 1], GetPointString(i));
-                            if (!resp) return false;
+                            if (!resp)
+                            {
+                                CancelCal();
+                                return false;
+                            }
                         }
 
                         calCMVString = "@001CMVM0";
@@ -158,7 +163,11 @@ namespace Meters
                         for (int i = 1; i <= mvVData.Length; i++)
                         {
                             bool resp = WritePoint(loadPonts[i - 1], mvVData[i - 1], GetPointString(i));
-                            if (!resp) return false;
+                            if (!resp)
+                            {
+                                CancelCal();
+                                return false;
+                            }
                         }
 
                         calCMVString = "@001CMVM0";
@@ -240,7 +249,7 @@ namespace Meters
                     return false;
             }
 
-            capacity += cap;
+            capacity += cap.ToString(CultureInfo.InvariantCulture);
 
             try
             {
@@ -319,7 +328,7 @@ namespace Meters
                 string calCommand = "";
                 string response = "";
                 int counter = 0;
-                calCommand = "@001CMVM" + inc + "-" + load + "#";
+                calCommand = "@001CMVM" + inc + "-" + load.ToString(CultureInfo.InvariantCulture) + "#";
                 Logger.Trace("WRITING: " + calCommand);
                 Port.WriteLine(calCommand);
                 counter = 0;
@@ -332,7 +341,7 @@ namespace Meters
                 Port.DiscardInBuffer();
                 Port.DiscardOutBuffer();
                 response = "";
-                calCommand = "@001CMVV" + inc + mVV + "#";
+                calCommand = "@001CMVV" + inc + mVV.ToString(CultureInfo.InvariantCulture) + "#";
                 Logger.Trace("WRITING: " + calCommand);
                 Port.WriteLine(calCommand);
                 counter = 0;

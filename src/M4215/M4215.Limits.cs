@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
@@ -63,7 +64,7 @@ namespace Meters
                 System.Threading.Thread.Sleep(200);
                 response = "";
 
-                command = "@001L" + limitNo + "SB " + Math.Round(setPoint, 6) + "#";
+                command = "@001L" + limitNo + "SB " + Math.Round(setPoint, 6).ToString(CultureInfo.InvariantCulture) + "#";
                 response = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, command, Name, Logger);
                 if (!response.EndsWith("@ 001 Limiter Setup Command B - Ready for Command C") &&
                     !response.EndsWith("@ 001 Limiter Setup Command 2 - Ready for Command 3.")
@@ -99,7 +100,7 @@ namespace Meters
                 System.Threading.Thread.Sleep(200);
                 response = "";
 
-                command = "@001L" + limitNo + "SD " + Math.Round(resetPoint, 6) + "#";
+                command = "@001L" + limitNo + "SD " + Math.Round(resetPoint, 6).ToString(CultureInfo.InvariantCulture) + "#";
 
                 response = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, command, Name, Logger);
                 if (!Regex.IsMatch(response, @"(?<=\s?@?\s?0?0?1?\s+Lim)\s+\d\s+\w\w\s+Enabled"))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -89,7 +90,7 @@ namespace Meters
                 Port.WriteLine(command);
                 var response = Port.ReadLine();
                 var matches = Regex.Matches(response, $@"(?<=Load\s\w\s+)([-]?\d*\.?\d+)");
-                var values = matches.ToList().Select(x => Convert.ToDouble(x.ToString())).ToList();
+                var values = matches.ToList().Select(x => Convert.ToDouble(x.ToString(), CultureInfo.InvariantCulture)).ToList();
                 if (values.Count == 0 || values.Count != channel.Count)
                 {
                     throw new TimeoutException("Invalid Response");

@@ -187,6 +187,7 @@ namespace Meters
 
                 }
                 catch (TimeoutException) { continue; }
+                catch (UnauthorizedAccessException) { continue; } // in use by another program
 
             }
             if (Port == null)

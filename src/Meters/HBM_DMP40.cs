@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using GeneralEventArg;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.IO;
 using System.Linq;
@@ -79,7 +80,7 @@ namespace Meters
                 port.NewLine = EolChar;
                 port.ReadTimeout = Timeout;
                 Logger.Trace($"OPENING: {port.PortName}");
-                port.Open();
+                try { port.Open(); } catch (UnauthorizedAccessException) { continue; } // in use by another program
                 port.DiscardOutBuffer();
                 port.DiscardInBuffer();
                 foreach (var baudRate in BaudRates)
@@ -214,8 +215,8 @@ namespace Meters
                 cmd += $"{mvVData.Length},";
                 for (int i = 0; i < mvVData.Length; i++)
                 {
-                    cmd += $"{mvVData[i]},";
-                    cmd += $"{loadPonts[i]},";
+                    cmd += $"{mvVData[i].ToString(CultureInfo.InvariantCulture)},";
+                    cmd += $"{loadPonts[i].ToString(CultureInfo.InvariantCulture)},";
                 }
                 cmd = cmd.Substring(0, cmd.Length - 1);
                 Logger.Trace(new GeneralEventArgs($"WRITING: {cmd}"));
@@ -250,7 +251,7 @@ namespace Meters
                 Port.WriteLine(cmd);
                 resp = Port.ReadLine();
                 resp = resp.Substring(0, resp.IndexOf(','));
-                return new List<double>() { Convert.ToDouble(resp) };
+                return new List<double>() { Convert.ToDouble(resp, CultureInfo.InvariantCulture) };
             }
             catch (TimeoutException e)
             {

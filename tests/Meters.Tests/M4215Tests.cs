@@ -1,3 +1,4 @@
+using System.Globalization;
 using GeneralEventArg;
 using SerialDevices;
 using Xunit;
@@ -35,6 +36,7 @@ namespace Meters.Tests
         [Fact]
         public async Task ReadsEachChannelInItsUnit()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal point
             using var device = StandIn.Serve(new M4215Device(100, 50));
             using var meter = new M4215(device.PortName);
 
@@ -62,6 +64,7 @@ namespace Meters.Tests
         [Fact]
         public void SetsALimitSwitch()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal point
             using var device = StandIn.Serve(new M4215Device());
             using var meter = new M4215(device.PortName);
 
@@ -75,6 +78,7 @@ namespace Meters.Tests
         [Fact]
         public void WritesOneFiveAndTenPointCalibrations()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal point
             using var device = StandIn.Serve(new M4215Device());
             using var meter = new M4215(device.PortName);
             var date = new DateTime(2026, 12, 10);
@@ -89,6 +93,7 @@ namespace Meters.Tests
             var ten = device.Calibrations[2];
             Assert.Equal(("200010", 0, "121026", 10, "01", 500.0), (ten.Sensor, ten.Channel, ten.Date, ten.Excitation, ten.Unit, ten.Capacity));
             Assert.Equal((500.0, 2.0), ten.Points[10]);
+            Assert.Equal((50.0, 0.2), ten.Points[1]);
             Assert.Equal(new List<string> { "100001", "100002", "200001", "200005", "200010" }, meter.GetSerialNumbers());
         }
 

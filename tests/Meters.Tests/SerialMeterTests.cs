@@ -1,3 +1,4 @@
+using System.Globalization;
 using SerialDevices;
 using Xunit;
 
@@ -10,6 +11,7 @@ namespace Meters.Tests
 
         private static async Task FoundReadsAndTares(IMeters meter, string serialNumber, double value)
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal point
             Assert.Equal(serialNumber, meter.SerialNumber);
             Assert.Equal(new List<double> { value }, await meter.ReadNetValueAsync(MilliVoltsPerVolt));
             meter.Tare();
@@ -39,12 +41,13 @@ namespace Meters.Tests
         [Fact]
         public void Dmp40TakesALinearisationTableOfTwoToElevenPoints()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal point
             using var device = StandIn.Serve(new Dmp40Device());
             using var meter = new HBM_DMP40(device.PortName);
             var date = new DateTime(2026, 12, 10);
 
-            Assert.True(meter.WriteCal("DEFAULT", "N/A", 0, date, 5, "mV/V", 2, new[] { 0, 1.0, 2.0 }, new[] { 0, 500.0, 1000.0 }));
-            Assert.Equal(new[] { 3, 0, 0, 1, 500, 2, 1000.0 }, device.Table);
+            Assert.True(meter.WriteCal("DEFAULT", "N/A", 0, date, 5, "mV/V", 2, new[] { 0, 0.5, 2.0 }, new[] { 0, 500.0, 1000.0 }));
+            Assert.Equal(new[] { 3, 0, 0, 0.5, 500, 2, 1000.0 }, device.Table);
             Assert.Equal("mV/V", device.Unit);
             Assert.True(device.ControlReturned);
             Assert.False(meter.WriteCal("DEFAULT", "N/A", 0, date, 5, "mV/V", 2, new[] { 1.0 }, new[] { 500.0 }));
@@ -82,6 +85,7 @@ namespace Meters.Tests
         [Fact]
         public async Task Fluke8508AReadsMilliVoltsPerVoltOfTheExcitation()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal point
             Assert.Throws<IOException>(() => new Fluke_8508A(true, 0));
             using var device = StandIn.Serve(new Fluke8508ADevice(0.01));
             using var meter = new Fluke_8508A(true, 5, device.PortName);

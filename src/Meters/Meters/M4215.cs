@@ -2,6 +2,7 @@ using GeneralEventArg;
 using HardwareMessageHandlers;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -122,6 +123,7 @@ namespace Meters
                 {
 
                 }
+                catch (UnauthorizedAccessException) { } // in use by another program
             }
 
             if (Port == null)
@@ -196,7 +198,7 @@ namespace Meters
                 string punch = Regex.Match(response, @"[-]?\d*\.*\d+").ToString(); // Returns the first number in the string including decimal
                 Logger.Trace($"DSC Regex value: {response}");
 
-                double valueFromString = Convert.ToDouble(punch);
+                double valueFromString = Convert.ToDouble(punch, CultureInfo.InvariantCulture);
                 return new List<double>() { valueFromString };
 
             }
@@ -210,7 +212,7 @@ namespace Meters
             {
                 var command = "!001:SRAW?";
                 var resp = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, command, "DSC", Logger);
-                if (!double.TryParse(resp, out _))
+                if (!double.TryParse(resp, CultureInfo.InvariantCulture, out _))
                 {
                     throw new System.IO.IOException("DSC TARE ERROR");
                 }

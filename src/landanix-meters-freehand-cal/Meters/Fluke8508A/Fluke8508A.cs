@@ -180,6 +180,7 @@ namespace Meters
                 {
                     // We'll just try the next port
                 }
+                catch (UnauthorizedAccessException) { } // in use by another program
             }
             if (Port == null)
             {
@@ -284,7 +285,7 @@ namespace Meters
                 string Response = Port.ReadLine();
                 string WithoutPrompt = Regex.Match(Response, @"([+-]\d+?\.?\d+?E?[+-]\d+)").ToString();
 
-                GrossValue = double.Parse(WithoutPrompt, NumberStyles.Any);
+                GrossValue = double.Parse(WithoutPrompt, NumberStyles.Any, CultureInfo.InvariantCulture);
 
                 double PostTare = GrossValue - TareValue;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
@@ -134,6 +135,7 @@ namespace Meters
                 {
                     // We'll just try the next port
                 }
+                catch (UnauthorizedAccessException) { } // in use by another program
             }
             if (Port == null)
             {
@@ -240,7 +242,7 @@ namespace Meters
                 Port.WriteLine(Command);
                 string Response = Port.ReadLine();
                 string WithoutPrompt = Regex.Match(Response, @"[-]?\d*\.*\d+").ToString();
-                double NetValue = Convert.ToDouble(WithoutPrompt);
+                double NetValue = Convert.ToDouble(WithoutPrompt, CultureInfo.InvariantCulture);
 
                 return new List<double> { NetValue };
             }
