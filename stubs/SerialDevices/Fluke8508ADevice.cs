@@ -1,6 +1,5 @@
 // Stand-in for a Fluke 8508A reference multimeter (these machines have none), answering the commands of
-// src/landanix-meters-freehand-cal/Meters/Fluke8508A/Fluke8508A.cs: the volts it measures, in the number
-// of digits that the resolution set gives.
+// src/Meters/Fluke8508A.cs: the volts it measures, in the number of digits that the resolution set gives.
 namespace SerialDevices
 {
     public class Fluke8508ADevice : SerialDevice

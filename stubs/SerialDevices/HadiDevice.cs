@@ -1,6 +1,6 @@
 // Stand-in for a HADI indicator (these machines have none), answering the commands of
-// src/landanix-meters-freehand-cal/Meters/HADI/HADI.cs: its net reading, and a zero that it takes
-// only while error checking is turned off with its prompt.
+// src/Meters/HADI.cs: its net reading, and a zero that it takes only while error checking is turned off
+// with its prompt.
 namespace SerialDevices
 {
     public class HadiDevice : SerialDevice
