@@ -1,5 +1,5 @@
 // Stand-in for a DSC digital strain-gauge converter (these machines have none), answering at address 001
-// the commands of class DSC (src/Meters/Meters/M4215.cs) from the raw value it measures and its zero.
+// the commands of src/Meters/Meters/DSC.cs from the raw value it measures and its zero.
 namespace SerialDevices
 {
     public class DscDevice : SerialDevice
