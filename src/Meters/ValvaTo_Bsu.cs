@@ -101,7 +101,7 @@ namespace Meters
             DataReadTimeoutTimer.Stop();
             DataReadTimeoutTimer.Start();
 
-            GrossValue = Convert.ToDouble(Value);
+            GrossValue = Value;
             if(NetTareValue.HasValue) { NetValue = GrossValue - NetTareValue.Value; }
             else { NetValue = GrossValue; }
             
@@ -125,7 +125,7 @@ namespace Meters
         }
 
         /// <summary>
-        /// register the delegate to the obtador DLL.  this delegate is how the DLL receives the data from the load cells.
+        /// register the delegate to the T24 DLL.  this delegate is how the DLL receives the data from the load cells.
         /// the DLL only keeps one delegate at a time so there cannot be multiple instances of a meter data readering 
         /// feature.
         /// </summary>
@@ -161,15 +161,11 @@ namespace Meters
         private void UnRegisterMeterDataCallBack()
         {
             // if connection was open then close it first
-            bool IsMeterCallbackRegisteredLocal = IsMeterCallbackRegistered;
-            if (IsMeterCallbackRegisteredLocal)
+            if (IsMeterCallbackRegistered)
             {
                 try
                 {
-                    unsafe
-                    {
-                        REGISTERCALLBACKDP((IntPtr)((uint*)0));
-                    }
+                    REGISTERCALLBACKDP(IntPtr.Zero);
 
                     Logger.Trace("DID UNREGISTER METER DATA-CALL-BACK METHOD");
 
@@ -285,14 +281,14 @@ namespace Meters
             NetTareValue = GrossValue;
         }
 
-        //********** OBTADOR METER INTERFACE METHODS ***************'
+        //********** T24 METER INTERFACE METHODS ***************
         
         private void OpenPortAndPairMeter(int meterId)
         {
             // set the cross thread call-back method of the DLL
             SetDllCrossThreadCallback();
             
-            // open the port.  Need to do this before every new attempt to find and then pair with a obtador meter
+            // open the port.  Need to do this before every new attempt to find and then pair with a T24 meter
             if(!IsUsbPortOpen)
             {
                 IsUsbPortOpen = OpenUsbPort();
