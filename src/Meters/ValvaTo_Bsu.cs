@@ -437,26 +437,26 @@ namespace Meters
             while (DataWasReceived != (byte)DataProviderInfoCodes.DataTagReceived)
             {
                 // set inputs to the call so that we don't receive un-needed data and to detect a timeout
-                Byte DataError = 0;
-                float DataValue = 0;
+                Byte BaseStation = 0;
+                float Value = 0;
                 Byte Status = 0;
-                Byte Low3DBBattery = 0;
                 Byte RSSI = 0;
-                Byte CVPS = 0;
-                Byte VBackup = 0;
-                Int32 TimeSinceLastReceived = 0;
-                Int32 TotalTimeout = 0;
+                Byte CV = 0;
+                Byte Error = 0;
+                Byte LowBatt = 0;
+                Int32 IntervalMs = 0;
+                Int32 LastReceivedMs = 0;
                 
                 DataWasReceived = DATAPROVIDERINFO(MeterDataTag,
-                                                   ref DataError,
-                                                   ref DataValue,
+                                                   ref BaseStation,
+                                                   ref Value,
                                                    ref Status,
-                                                   ref Low3DBBattery,
                                                    ref RSSI,
-                                                   ref CVPS,
-                                                   ref VBackup,
-                                                   ref TimeSinceLastReceived,
-                                                   ref TotalTimeout);
+                                                   ref CV,
+                                                   ref Error,
+                                                   ref LowBatt,
+                                                   ref IntervalMs,
+                                                   ref LastReceivedMs);
                 
                 double LatencyTimeMs = (DateTime.Now - StartTime).TotalMilliseconds;
                 
