@@ -13,7 +13,7 @@ namespace Meters
     {
         public bool WriteCal(string calType, string serialStr, int channel, DateTime date, double excite, string unit, double cap, double[] mvVData, double[] loadPonts)
         {
-            return (bool)MessageHandler.AddTaskToQueueAndRun(new Task<object>(() => WriteCalInternal(calType, serialStr, channel, date, excite, unit, cap, mvVData, loadPonts)));
+            return MessageHandler.AddTaskToQueueAndRun(new Task<bool>(() => WriteCalInternal(calType, serialStr, channel, date, excite, unit, cap, mvVData, loadPonts)));
         }
         private bool WriteCalInternal(string calType, string serialStr, int channel, DateTime date, double excite, string unit, double cap, double[] mvVData, double[] loadPonts)
         {

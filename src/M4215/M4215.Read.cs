@@ -17,7 +17,7 @@ namespace Meters
         public async Task<List<double>> ReadNetValueAsync(List<string> units, List<int> channel = null)
         {
             if (channel == null) channel = new List<int>() { 0 };
-            return await Task.Run(() => (List<double>)MessageHandler.AddTaskToQueueAndRun(new Task<object>(() => ReadNetValueInternal(units, channel))));
+            return await Task.Run(() => MessageHandler.AddTaskToQueueAndRun(new Task<List<double>>(() => ReadNetValueInternal(units, channel))));
         }
         private List<double> ReadNetValueInternal(List<string> units, List<int> channel)
         {

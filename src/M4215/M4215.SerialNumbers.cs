@@ -13,7 +13,7 @@ namespace Meters
     {
         public List<string> GetSerialNumbers()
         {
-            return (List<string>)MessageHandler.AddTaskToQueueAndRun(new Task<object>(() => GetSerialNumbersInternal()));
+            return MessageHandler.AddTaskToQueueAndRun(new Task<List<string>>(() => GetSerialNumbersInternal()));
         }
         private List<string> GetSerialNumbersInternal()
         {

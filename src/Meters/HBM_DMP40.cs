@@ -147,11 +147,11 @@ namespace Meters
         }
         public bool WriteCal(string calType, string serialNum, int channel, DateTime date, double excite, string unit, double cap, double[] mvVData, double[] loadPonts)
         {
-            return (bool)MessageHandler.AddTaskToQueueAndRun<object>(new Task<object>(() => WriteCalInternal(calType, serialNum, channel, date, excite, unit, cap, mvVData, loadPonts)));
+            return MessageHandler.AddTaskToQueueAndRun(new Task<bool>(() => WriteCalInternal(calType, serialNum, channel, date, excite, unit, cap, mvVData, loadPonts)));
         }
         public async Task<List<double>> ReadNetValueAsync(List<string> units, List<int> channel = null)
         {
-            return await Task.Run(() => (List<double>)MessageHandler.AddTaskToQueueAndRun<object>(new Task<object>(() => ReadNetValueInternal(units, channel))));
+            return await Task.Run(() => MessageHandler.AddTaskToQueueAndRun(new Task<List<double>>(() => ReadNetValueInternal(units, channel))));
         }
         public void SetLimitSwitch(int limitNo, int channel, double setPoint, double resetPoint, bool NO, bool greaterThan = true)
         {

@@ -148,7 +148,7 @@ namespace Meters
 
         public async Task<List<double>> ReadNetValueAsync(List<string> units, List<int> channel = null)
         {
-            return await Task.Run(() => (List<double>)MessageHandler.AddTaskToQueueAndRun(new Task<object>(() => ReadNetValueInternal())));
+            return await Task.Run(() => MessageHandler.AddTaskToQueueAndRun(new Task<List<double>>(() => ReadNetValueInternal())));
         }
 
         public void SetLimitSwitch(int limitNo, int channel, double setPoint, double resetPoint, bool NO, bool greaterThan)
