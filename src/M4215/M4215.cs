@@ -89,7 +89,6 @@ namespace Meters
                         var temp = candidatePorts[i];
                         candidatePorts[i] = candidatePorts[0];
                         candidatePorts[0] = temp;
-                        continue;
                     }
                 }
             }

@@ -205,7 +205,6 @@ namespace Meters
         }
         public void Tare(int? channel = null)
         {
-            var TareTask = new Task(() => TareInternal());
             MessageHandler.AddTaskToQueueAndRun(new Task(() => TareInternal()));
         }
 

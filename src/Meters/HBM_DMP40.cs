@@ -93,12 +93,12 @@ namespace Meters
                         port.ReadLine();
                     }
                     catch (TimeoutException) { }
-                    Logger.Trace($"WRITING AT {port.BaudRate.ToString()}: {HelloCommand}");
+                    Logger.Trace($"WRITING AT {port.BaudRate}: {HelloCommand}");
                     try
                     {
-                        port.WriteLine($"{HelloCommand}");
+                        port.WriteLine(HelloCommand);
                         resp = port.ReadLine();
-                        Logger.Trace($"RESPONSE ON {port.PortName}, BAUD RATE {port.BaudRate.ToString()}: {resp}");
+                        Logger.Trace($"RESPONSE ON {port.PortName}, BAUD RATE {port.BaudRate}: {resp}");
                     }
                     catch (TimeoutException) { Logger.Trace("NO RESPONSE"); }
                     if (resp.StartsWith(HelloResponse))
@@ -285,9 +285,9 @@ namespace Meters
 
                 int limit = (int)(7.68e6 * setPoint / max);
                 int reset = (int)(7.68e6 * resetPoint / max);
-                cmd = $"LIV{limitNo.ToString()},1,{2.ToString()}";
-                if (NO) cmd += $",{limit.ToString()},{reset.ToString()}";
-                else cmd += $",{reset.ToString()},{limit.ToString()}";
+                cmd = $"LIV{limitNo},1,2";
+                if (NO) cmd += $",{limit},{reset}";
+                else cmd += $",{reset},{limit}";
 
                 MessageHandler.SendSerialMessageWithLoggingNoResponse(Port, cmd, "DMP40", Logger);
                 try
@@ -298,7 +298,7 @@ namespace Meters
                 }
                 catch (TimeoutException) { }
                 string ecmd = cmd.Substring(3);
-                cmd = $"LIV?{limitNo.ToString()},{2.ToString()}";
+                cmd = $"LIV?{limitNo},2";
                 resp = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, cmd, "DMP40", Logger);
                 if (resp != ecmd) throw new IOException("Limit Switch setting failed");
             }

@@ -96,8 +96,7 @@ namespace Meters
                         {
                             try
                             {
-                                var val = response;
-                                SerialNumber = val[2..];
+                                SerialNumber = response[2..];
                             }
                             catch (NullReferenceException)
                             {
@@ -169,7 +168,6 @@ namespace Meters
 
         public void Tare(int? channel = null)
         {
-            var task = new Task(() => TareInternal());
             MessageHandler.AddTaskToQueueAndRun(new Task(() => TareInternal()));
         }
 
@@ -195,10 +193,10 @@ namespace Meters
                 Port.WriteLine(command);
 
                 string response = Port.ReadLine();
-                string punch = Regex.Match(response, @"[-]?\d*\.*\d+").ToString(); // Returns the first number in the string including decimal
+                string number = Regex.Match(response, @"[-]?\d*\.*\d+").ToString(); // Returns the first number in the string including decimal
                 Logger.Trace($"DSC Regex value: {response}");
 
-                double valueFromString = Convert.ToDouble(punch, CultureInfo.InvariantCulture);
+                double valueFromString = Convert.ToDouble(number, CultureInfo.InvariantCulture);
                 return new List<double>() { valueFromString };
 
             }
