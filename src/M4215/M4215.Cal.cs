@@ -113,6 +113,7 @@ namespace Meters
                         Port.WriteLine(calCMVString);
                         Port.ReadTimeout = 20000;
                         response = "";
+                        counter = 0;
                         while (!response.Contains("Ready for") && counter < 10)
                         {
                             response = Port.ReadLine();
@@ -175,6 +176,7 @@ namespace Meters
                         Port.WriteLine(calCMVString);
                         Port.ReadTimeout = 20000;
                         response = "";
+                        counter = 0;
                         while (!response.Contains("Ready for") && counter < 10)
                         {
                             response = Port.ReadLine();

@@ -172,7 +172,16 @@ namespace Meters
 
                             MessageHandler = new HardwareMessageHandler(Name);
                             MessageHandler.FatalError += (sender, e) => FatalError?.Invoke(sender, e);
-                            GetPreviousSettings();
+                            try
+                            {
+                                GetPreviousSettings();
+                            }
+                            catch (Exception e) when (e is IOException || e is ApplicationException)
+                            {
+                                Port.Close();
+                                MessageHandler.Dispose();
+                                throw;
+                            }
                             return;
                         }
                     }

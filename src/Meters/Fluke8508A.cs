@@ -303,6 +303,10 @@ namespace Meters
             {
                 throw new IOException("8508A Reading Failed: " + e.Message);
             }
+            catch (FormatException e)
+            {
+                throw new IOException("8508A Reading Failed: " + e.Message);
+            }
         }
 
         /// <summary>

@@ -253,6 +253,10 @@ namespace Meters
             {
                 throw new IOException("HADI Reading Failed: " + e.Message);
             }
+            catch (FormatException e)
+            {
+                throw new IOException("HADI Reading Failed: " + e.Message);
+            }
             
         }
 

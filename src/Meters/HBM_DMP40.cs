@@ -130,7 +130,16 @@ namespace Meters
             else
             {
                 ConnectionName = Port.PortName;
-                PreviousAutoCal = ReadAutoCal();
+                try
+                {
+                    PreviousAutoCal = ReadAutoCal();
+                }
+                catch (IOException)
+                {
+                    Port.Close();
+                    MessageHandler.Dispose();
+                    throw;
+                }
             }
         }
         public void ClosePort()
@@ -259,6 +268,10 @@ namespace Meters
                 throw new IOException(e.Message);
             }
             catch (InvalidOperationException e)
+            {
+                throw new IOException(e.Message);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentOutOfRangeException)
             {
                 throw new IOException(e.Message);
             }

@@ -47,6 +47,9 @@ namespace SerialDevices
         // while true the device answers nothing, as one that has stopped communicating
         public bool Silent { get; set; }
 
+        // lines answered in place of the device's own answer to a command, as by a device in trouble
+        public Dictionary<string, string[]> Replies { get; } = new();
+
         protected SerialDevice(string eol)
         {
             Eol = eol;
@@ -96,7 +99,7 @@ namespace SerialDevices
                     string[] answer;
                     lock (this)
                     {
-                        answer = Answer(command).ToArray();
+                        answer = Replies.TryGetValue(command, out var reply) ? reply : Answer(command).ToArray();
                     }
                     var bytes = Encoding.ASCII.GetBytes(string.Concat(answer.Select(x => x + Eol)));
                     for (nint sent = 0; sent < bytes.Length;)

@@ -31,6 +31,7 @@ namespace Meters.Tests
             }
             using var device = StandIn.Serve(new M4215Device { FilterWindow = true });
             Assert.Throws<ApplicationException>(() => new M4215(device.PortName));
+            Assert.Equal(1, StandIn.OpenedBy(device.PortName)); // the stand-in's own end alone: the meter closed its port
         }
 
         [Fact]
@@ -95,6 +96,13 @@ namespace Meters.Tests
             Assert.Equal((500.0, 2.0), ten.Points[10]);
             Assert.Equal((50.0, 0.2), ten.Points[1]);
             Assert.Equal(new List<string> { "100001", "100002", "200001", "200005", "200010" }, meter.GetSerialNumbers());
+
+            // a device that reports several lines before it is ready, and as many before it cancels the calibration
+            var progress = Enumerable.Repeat("@ 001 Working", 6).ToArray();
+            device.Replies["@001CMV5"] = device.Replies["@001CMVT"] = progress.Append("@ 001 Ready for CMVM1 command").ToArray();
+            device.Replies["@001CMVM0"] = progress.Append("@ 001 Calibration Canceled").ToArray();
+            Assert.False(meter.WriteCal("FIVE POINTS", "200013", 1, date, 5, "kN", 50, Points(5, 0.4), Points(5, 10)));
+            Assert.False(meter.WriteCal("TEN POINTS", "200014", 0, date, 10, "kg", 500, Points(10, 0.2), Points(10, 50)));
         }
 
         [Fact]

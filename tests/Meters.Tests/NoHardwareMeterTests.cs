@@ -59,6 +59,13 @@ namespace Meters.Tests
                 Assert.Equal(0, (shortRun.Length - headerLength) % frameLength);
                 Assert.Equal(0, (longRun.Length - headerLength) % frameLength);
                 Assert.True(longRun.Length > shortRun.Length);
+
+                camera.StartCapture(file);
+                Thread.Sleep(300);
+                camera.Dispose(); // while it records
+                var disposedRun = File.ReadAllBytes(file);
+                Thread.Sleep(300);
+                Assert.Equal(disposedRun.Length, File.ReadAllBytes(file).Length);
             }
             finally
             {

@@ -9,31 +9,48 @@ namespace Meters.Tests
     {
         private static readonly List<string> MilliVoltsPerVolt = new() { "mV/V" };
 
-        private static async Task FoundReadsAndTares(IMeters meter, string serialNumber, double value)
+        private static async Task FoundReadsAndTares(IMeters meter, SerialDevice device, string readCommand, string serialNumber, double value)
         {
             CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal point
             Assert.Equal(serialNumber, meter.SerialNumber);
             Assert.Equal(new List<double> { value }, await meter.ReadNetValueAsync(MilliVoltsPerVolt));
             meter.Tare();
             Assert.Equal(new List<double> { 0 }, await meter.ReadNetValueAsync(MilliVoltsPerVolt));
+            await ReadingWithNoNumberFails(meter, device, readCommand);
+        }
+
+        private static async Task ReadingWithNoNumberFails(IMeters meter, SerialDevice device, string readCommand)
+        {
+            device.Replies[readCommand] = new[] { "OVERLOAD" };
+            await Assert.ThrowsAsync<IOException>(() => meter.ReadNetValueAsync(MilliVoltsPerVolt));
+            device.Replies.Clear();
         }
 
         [Fact]
         public async Task DscIsFoundReadAndTared()
         {
             using var device = StandIn.Serve(new DscDevice(1.25));
-            using var meter = new DSC(device.PortName);
+            using (var meter = new DSC(device.PortName))
+            {
+                await FoundReadsAndTares(meter, device, "!001:SYS?", "7A31C0", 1.25);
+            }
 
-            await FoundReadsAndTares(meter, "7A31C0", 1.25);
+            device.Replies["!001:SERH?"] = new[] { "+" }; // a DSC that holds no serial number
+            using var unnamed = new DSC(device.PortName);
+            Assert.Null(unnamed.SerialNumber);
         }
 
         [Fact]
         public async Task Dmp40IsFoundReadAndTared()
         {
             using var device = StandIn.Serve(new Dmp40Device(1.5));
+            device.Replies["ACL?"] = new[] { "?" };
+            Assert.Throws<IOException>(() => new HBM_DMP40(device.PortName));
+            Assert.Equal(1, StandIn.OpenedBy(device.PortName)); // the stand-in's own end alone: the meter closed its port
+            device.Replies.Clear();
             using var meter = new HBM_DMP40(device.PortName);
 
-            await FoundReadsAndTares(meter, "DMP40-0815", 1.5);
+            await FoundReadsAndTares(meter, device, "MSV? 2", "DMP40-0815", 1.5);
             device.Load = 1.75;
             Assert.Equal(new List<double> { 0.25 }, await meter.ReadNetValueAsync(MilliVoltsPerVolt));
         }
@@ -78,7 +95,7 @@ namespace Meters.Tests
             using var device = StandIn.Serve(new HadiDevice(2.5));
             using var meter = new HADI(device.PortName);
 
-            await FoundReadsAndTares(meter, "H20417", 2.5);
+            await FoundReadsAndTares(meter, device, "GN", "H20417", 2.5);
             Assert.True(device.ErrorChecking);
         }
 
@@ -95,6 +112,7 @@ namespace Meters.Tests
             meter.Tare();
             device.Volts = 0.0125;
             Assert.Equal(0.5, (await meter.ReadNetValueAsync(MilliVoltsPerVolt))[0], 9);
+            await ReadingWithNoNumberFails(meter, device, "X?");
         }
     }
 }

@@ -12,5 +12,8 @@ namespace Meters.Tests
             Environment.SetEnvironmentVariable("VCOM_PORTS", device.PortName);
             return device;
         }
+
+        // the file descriptors of this process open on a path
+        public static int OpenedBy(string path) => Directory.GetFiles("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget == path);
     }
 }

@@ -98,7 +98,7 @@ namespace Meters
                             {
                                 SerialNumber = response[2..];
                             }
-                            catch (NullReferenceException)
+                            catch (Exception e) when (e is NullReferenceException || e is ArgumentOutOfRangeException)
                             {
                                 Logger.Trace("INVALID SERIAL NUMBER");
                             }
@@ -202,6 +202,7 @@ namespace Meters
             }
             catch (TimeoutException e) { throw new System.IO.IOException("DSC Reading Failed: " + e.Message); }
             catch (InvalidOperationException e) { throw new System.IO.IOException("DSC Reading Failed: " + e.Message); }
+            catch (FormatException e) { throw new System.IO.IOException("DSC Reading Failed: " + e.Message); }
         }
 
         private void TareInternal()

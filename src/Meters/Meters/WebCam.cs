@@ -56,7 +56,7 @@ namespace Meters
 
         public void Dispose()
         {
-            return;
+            StopCapture();
         }
 
         public bool IsConnectionOpen()
@@ -82,7 +82,7 @@ namespace Meters
                 System.IO.File.Create(fileLoc).Dispose();
                 System.IO.File.Delete(fileLoc);
             }
-            catch (AccessViolationException)
+            catch (UnauthorizedAccessException)
             {
                 throw new ArgumentException("User does not have access to folder");
             }
